@@ -1,0 +1,11 @@
+namespace ImapConnector.Types
+{
+    /// <summary>
+    /// Types of options for filtering attachemnts
+    /// </summary>
+    internal enum DownloadAttachmentTypes
+    {
+        ImportTypesOnly,
+        All
+    }
+}

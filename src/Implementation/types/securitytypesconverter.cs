@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ImapConnector.Types
+{
+    internal static class SecurityTypesConverter
+    {
+        public const string None = "None";
+        public const string ExplicitSslTls = "Explicit SSL/TLS";
+        public const string ImplicitSslTls = "Implicit SSL/TLS";
+
+        internal static SecurityTypes FromName(string value) {
+            switch (value) {
+                case None: return SecurityTypes.NoSecurity;
+                case ExplicitSslTls: return SecurityTypes.ExplicitSSLTLS;
+                case ImplicitSslTls: return SecurityTypes.ImplicitSSLTLS;
+                default: throw new Exception("Invalid security type name - " + value);
+            }
+        }
+
+        internal static string ToName(SecurityTypes value) {
+            switch (value) {
+                case SecurityTypes.ExplicitSSLTLS: return ExplicitSslTls;
+                case SecurityTypes.ImplicitSSLTLS: return ImplicitSslTls;
+                default: return None;
+            }
+        }
+
+        internal static IEnumerable<string> GetNames() {
+            return Enum.GetValues(typeof(SecurityTypes))
+                        .Cast<SecurityTypes>()
+                        .Select( v => ToName(v) );
+        }
+    }
+}
