@@ -181,7 +181,7 @@ namespace ImapConnector.Imap
 						basename = "Email_<<S3(YYYYMMDD)>>_<<S4(HHMMSS)>>";
 					}
 
-					basename = EmailPlaceholderReplacer.Replace(basename, email_message, email_uid, "");
+					basename = EmailPlaceholderReplacer.Replace(basename, email_message, email_uid, "", 0);
 					basename = context.ReplacePlaceholders(basename);
 					basename = FileSystemUtil.ReplaceInvalidFilenameChars(basename, "", context, LogLevel.Debug);
 

@@ -5,9 +5,9 @@ using System.Threading;
 using System.Windows.Forms;
 using Chilkat;
 using ImapConnector.Types;
-using PriraTor.Connectors.Sdk.Client;
-using PriraTor.Connectors.Sdk.Common;
-using PriraTor.Connectors.Sdk.Core;
+using EzeScan.Connectors.Sdk.Client;
+using EzeScan.Connectors.Sdk.Common;
+using EzeScan.Connectors.Sdk.Core;
 
 namespace ImapConnector.Imap
 {
