@@ -100,7 +100,7 @@ namespace EzeScan.Connectors.Sdk.Common
 
         public static bool Contains(this string[] items, string value, StringComparison comparison)
         {
-            return items != null && items.Any(item => string.Equals(item, value, comparison));
+            return items.Any(item => string.Equals(item, value, comparison));
         }
 
         public static string Replace(this string text, string old_value, string new_value, StringComparison comparison)

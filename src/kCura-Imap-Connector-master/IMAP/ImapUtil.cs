@@ -325,7 +325,7 @@ namespace ImapConnector.Imap
 				var attachment_names = attachments?.Select(x => x.FileName).ToList();
 
 				var restricted_attachments = Enumerable.Range(0, email_message.NumAttachments)
-					.Where(x => download_options.AllowedAttachments.Contains(Path.GetExtension(email_message.GetAttachmentFilename(x)).TrimStart('.'), StringComparison.InvariantCultureIgnoreCase))
+					.Where(x => download_options.AllowedAttachments == null || download_options.AllowedAttachments.Contains(Path.GetExtension(email_message.GetAttachmentFilename(x)).TrimStart('.'), StringComparison.InvariantCultureIgnoreCase))
 					.Select((x, i) => new Types.Index.Attachment()
 					{
 						Number = string.Format("{0}", i + 1),
