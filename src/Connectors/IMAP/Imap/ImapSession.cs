@@ -687,8 +687,8 @@ namespace ImapConnector.Imap
                     }
                     else
                     {
-                        _logger.LogDebugMessage(LogLevel.Error, "Append email to mailbox failed - " + email_message.LastErrorText);
-                        error_message = "Append email to mailbox failed. Error=" + email_message.LastErrorText;
+                        _logger.LogDebugMessage(LogLevel.Error, "Append email to mailbox failed - " + _imapConnection.LastErrorText);
+                        error_message = "Append email to mailbox failed. Error=" + _imapConnection.LastErrorText;
                         return false;
                     }
                 }
