@@ -24,20 +24,27 @@ namespace ImapConnector.Tests
         public const string PASSWORD = "secret";
         private static int _users;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "imapconnector-tests-" + Guid.NewGuid().ToString("N"));
-        public int Port { get; }
+        public int Port { get; } = FreePort();
+        public int TlsPort { get; } = FreePort();
 
-        public ImapServer()
+        private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            return port;
+        }
+
+        public ImapServer()
+        {
 
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "server", "start.sh")))
                 root = Path.GetDirectoryName(root);
             var start = new ProcessStartInfo("bash", $"\"{Path.Combine(root, "server", "start.sh")}\" \"{_dir}\"") { UseShellExecute = false };
             start.Environment["IMAP_PORT"] = Port.ToString();
+            start.Environment["IMAP_TLS_PORT"] = TlsPort.ToString();
             using (var process = Process.Start(start))
             {
                 process.WaitForExit();
@@ -70,7 +77,7 @@ namespace ImapConnector.Tests
         {
             using (var client = new ImapClient())
             {
-                client.Connect("localhost", Port, false);
+                client.Connect("localhost", Port, MailKit.Security.SecureSocketOptions.None);
                 client.Authenticate(user, PASSWORD);
                 return action(client);
             }

@@ -86,7 +86,7 @@ namespace ImapConnector.Tests
         }
 
         [Fact]
-        public void Imap_session_connects_reuses_its_connection_and_reports_a_wrong_password()
+        public void Imap_session_connects_with_each_security_type_reuses_its_connection_and_reports_a_wrong_password()
         {
             var options = Options("localhost", _server.Port, _server.NewUser(), ImapServer.PASSWORD);
             var console = Console.Out;
@@ -102,6 +102,9 @@ namespace ImapConnector.Tests
 
                     Assert.False(session.Connect(Options("localhost", _server.Port, options.Username, "wrong"), out error));
                     Assert.Equal("Authentication failed.", error);
+
+                    Assert.True(session.Connect(Options("localhost", _server.Port, options.Username, ImapServer.PASSWORD, SecurityTypes.ExplicitSSLTLS), out error), error);
+                    Assert.True(session.Connect(Options("localhost", _server.TlsPort, options.Username, ImapServer.PASSWORD, SecurityTypes.ImplicitSSLTLS), out error), error);
                 }
             }
             finally
