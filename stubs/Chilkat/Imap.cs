@@ -124,7 +124,9 @@ namespace Chilkat
             try
             {
                 var id = new UniqueId((uint)uid);
-                var summary = _folder.Fetch(new[] { id }, MessageSummaryItems.Size | MessageSummaryItems.BodyStructure | MessageSummaryItems.Headers).FirstOrDefault();
+                // Headers and structure only when the whole message is not downloaded
+                var items = AutoDownloadAttachments ? MessageSummaryItems.Size : MessageSummaryItems.Size | MessageSummaryItems.BodyStructure | MessageSummaryItems.Headers;
+                var summary = _folder.Fetch(new[] { id }, items).FirstOrDefault();
                 if (summary == null)
                     throw new Exception("No email with UID " + uid + " in " + _folder.FullName);
 
