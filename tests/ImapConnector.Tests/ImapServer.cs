@@ -22,6 +22,7 @@ namespace ImapConnector.Tests
     public class ImapServer : IDisposable
     {
         public const string PASSWORD = "secret";
+        private const int USERS = 50;
         private static int _users;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "imapconnector-tests-" + Guid.NewGuid().ToString("N"));
         public int Port { get; } = FreePort();
@@ -38,6 +39,9 @@ namespace ImapConnector.Tests
 
         public ImapServer()
         {
+            // Every test user is there before the server starts: a line added later is not always read in time.
+            Directory.CreateDirectory(_dir);
+            File.WriteAllLines(Path.Combine(_dir, "passwd"), Enumerable.Range(1, USERS).Select(n => $"user{n}:{{PLAIN}}{PASSWORD}::::::"));
 
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "server", "start.sh")))
@@ -54,9 +58,8 @@ namespace ImapConnector.Tests
 
         public string NewUser()
         {
-            var user = "user" + Interlocked.Increment(ref _users);
-            File.AppendAllText(Path.Combine(_dir, "passwd"), $"{user}:{{PLAIN}}{PASSWORD}::::::\n");
-            return user;
+            Assert.True(_users < USERS, "more test users than the passwd file holds");
+            return "user" + Interlocked.Increment(ref _users);
         }
 
         /// <summary>The settings that the host example reads from its file, for this server and user.</summary>
