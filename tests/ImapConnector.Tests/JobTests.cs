@@ -55,7 +55,9 @@ namespace ImapConnector.Tests
         [Fact]
         public void Job_import_saves_the_import_type_attachments_with_their_index_and_moves_the_emails()
         {
-            _server.Append(_user, "INBOX", ImapServer.Email("Invoice", "scan.pdf", "notes.txt", "logo.png"), ImapServer.Email("No attachments"));
+            var invoice = ImapServer.Email("Invoice", "scan.pdf", "notes.txt", "logo.png");
+            ((Multipart)invoice.Body).Add(new MimePart("application", "octet-stream") { Content = new MimeContent(new MemoryStream(new byte[1])), ContentDisposition = new ContentDisposition() });   // no filename
+            _server.Append(_user, "INBOX", invoice, ImapServer.Email("No attachments"));
             var folder = NewFolder();
 
             var result = Run("job-import", folder, out var returned, "EmailDocumentBaseName=<<Email:Subject>>-<<Attachment:Number>>", "CreateEmailIndexFile=true", "FilesystemSubfolder=<<MAILBOX>>");
@@ -65,7 +67,7 @@ namespace ImapConnector.Tests
             Assert.Equal(Path.Combine(folder, "Inbox", "Invoice-1.pdf"), returned);
             Assert.Equal("content of scan.pdf", File.ReadAllText(returned));
             var index = XDocument.Load(Path.Combine(folder, "Inbox", "Invoice-1.xml")).Root;
-            Assert.Equal(("Invoice", "bob@example.com", "3", "scan.pdf; notes.txt", "Body of Invoice"),
+            Assert.Equal(("Invoice", "bob@example.com", "4", "scan.pdf; notes.txt", "Body of Invoice"),
                 (index.Element("subject").Value, index.Element("from").Element("address").Value, index.Element("attachments").Element("count").Value, index.Element("importattachments").Element("names").Value, index.Element("body").Value));
             Assert.Empty(_server.Subjects(_user, "INBOX"));
             Assert.Equal(new[] { "Invoice", "No attachments" }, _server.Subjects(_user, "Deleted Items"));

@@ -228,7 +228,7 @@ namespace ImapConnector.Imap
 					for (int index = 0; index < email_message.NumAttachments; index++)
 					{
 						var attachment_filename = email_message.GetAttachmentFilename(index);
-						var file_extension = Path.GetExtension(attachment_filename);
+						var file_extension = Path.GetExtension(attachment_filename) ?? "";
 
 						// Save the attachment if no extensions have been configured to be downloaded or the current file extension matches any of the configured allowed file extensions
 						// NOTE: this is a case-insensitive comparison
@@ -325,7 +325,7 @@ namespace ImapConnector.Imap
 				var attachment_names = attachments?.Select(x => x.FileName).ToList();
 
 				var restricted_attachments = Enumerable.Range(0, email_message.NumAttachments)
-					.Where(x => download_options.AllowedAttachments == null || download_options.AllowedAttachments.Contains(Path.GetExtension(email_message.GetAttachmentFilename(x)).TrimStart('.'), StringComparison.InvariantCultureIgnoreCase))
+					.Where(x => download_options.AllowedAttachments == null || download_options.AllowedAttachments.Contains((Path.GetExtension(email_message.GetAttachmentFilename(x)) ?? "").TrimStart('.'), StringComparison.InvariantCultureIgnoreCase))
 					.Select((x, i) => new Types.Index.Attachment()
 					{
 						Number = string.Format("{0}", i + 1),
