@@ -108,7 +108,7 @@ namespace ImapConnector.Forms
             webBrowserBody.Visible = email?.UseHTMLFormat == true;
             textBoxBody.Visible = !webBrowserBody.Visible;
             if (webBrowserBody.Visible)
-                webBrowserBody.DocumentText = email?.BodyText;
+                webBrowserBody.DocumentText = new Ganss.Xss.HtmlSanitizer().Sanitize(email?.BodyText ?? "");   // the sender's HTML, without its scripts
             else
                 textBoxBody.Text = email?.BodyText ?? "";
         }
