@@ -36,15 +36,15 @@ namespace ImapConnector.Client.Actions
         private const string SELECT_EMAILS_COLUMN_WIDTHS = "SelectEmailsColumnWidths";
         private const string SELECT_EMAILS_FORM_POSITION = "SelectEmailsFormPosition";
 
-        private const string SEARCH_RESULT_FITLER_NONE = "None";
-        private const string SEARCH_RESULT_FITLER_HAS_ATTACHMENTS = "Has Attachments";
-        private const string SEARCH_RESULT_FITLER_NO_ATTACHMENTS = "No Attachments";
+        private const string SEARCH_RESULT_FILTER_NONE = "None";
+        private const string SEARCH_RESULT_FILTER_HAS_ATTACHMENTS = "Has Attachments";
+        private const string SEARCH_RESULT_FILTER_NO_ATTACHMENTS = "No Attachments";
 
         private static readonly Dictionary<string, EmailSearchFilter> _searchResultFilterMap = new Dictionary<string, EmailSearchFilter>
         {
-            { SEARCH_RESULT_FITLER_NONE, EmailSearchFilter.None },
-            { SEARCH_RESULT_FITLER_HAS_ATTACHMENTS, EmailSearchFilter.HasAttachments },
-            { SEARCH_RESULT_FITLER_NO_ATTACHMENTS, EmailSearchFilter.NoAttachments }
+            { SEARCH_RESULT_FILTER_NONE, EmailSearchFilter.None },
+            { SEARCH_RESULT_FILTER_HAS_ATTACHMENTS, EmailSearchFilter.HasAttachments },
+            { SEARCH_RESULT_FILTER_NO_ATTACHMENTS, EmailSearchFilter.NoAttachments }
         };
 
         #region IJobImportDocuments implementation
@@ -149,7 +149,7 @@ namespace ImapConnector.Client.Actions
                 ConnectorBrowseButtons.Browse, ConnectorEditModes.Editable, "Deleted Items", "", "");
             import_documents_settings.AddCheckBoxSetting(SELECT_EMAILS_PROPERTY_ID, "Select emails to download", "Check to prompt the user for which email messages to process", "true", "false", false, "", "");
             import_documents_settings.AddListSetting(DOWNLOAD_ATTACHMENTS_FILTER_ID, "Download attachments filter", "Select 'Import Types Only' to only download file types this Job can import, otherwise select 'All' to download all file types", ConnectorEditModes.NotEditable, DownloadAttachmentTypesConverter.ToName(DownloadAttachmentTypes.ImportTypesOnly), DownloadAttachmentTypesConverter.GetNames(), "", "");
-            import_documents_settings.AddListSetting(SEARCH_RESULT_FILTER, "Email search filter", "Optionally restrict email search results using this filter", ConnectorEditModes.NotEditable, SEARCH_RESULT_FITLER_NONE, _searchResultFilterMap.Keys, "", "");
+            import_documents_settings.AddListSetting(SEARCH_RESULT_FILTER, "Email search filter", "Optionally restrict email search results using this filter", ConnectorEditModes.NotEditable, SEARCH_RESULT_FILTER_NONE, _searchResultFilterMap.Keys, "", "");
             import_documents_settings.AddTextSetting(EMAIL_DOWNLOAD_LIMIT_ID, "Download count limit", "Specify the maximum number of emails to display/download, default is 0 for unlimited", ConnectorTextBoxValidations.Numeric, "0", "", "");
             import_documents_settings.AddTextSetting(EMAIL_DOCUMENT_BASE_NAME_ID, "Document basename", "Specify the base name to use when downloading the email or attachments (supported placeholders include <<Email:ToAddress>>, <<Email:Subject>>, <<Attachment:Base>>, and <<Attachment:Number>>)", ConnectorTextBoxValidations.NoValidation, "", "", "");
             import_documents_settings.AddCheckBoxSetting(CREATE_XML_PROPERTY_ID, "Create index from headers", "Generate an XML index file from the email header that can be used to populate fields in KFI", "true", "false", false, "", "");

@@ -28,15 +28,15 @@ namespace ImapConnector.Client.Actions
         private const string SEARCH_RESULT_FILTER = "SearchResultFilter";
         private const string FILESYSTEM_SUBFOLDER = "FilesystemSubfolder";
 
-        private const string SEARCH_RESULT_FITLER_NONE = "None";
-        private const string SEARCH_RESULT_FITLER_HAS_ATTACHMENTS = "Has Attachments";
-        private const string SEARCH_RESULT_FITLER_NO_ATTACHMENTS = "No Attachments";
+        private const string SEARCH_RESULT_FILTER_NONE = "None";
+        private const string SEARCH_RESULT_FILTER_HAS_ATTACHMENTS = "Has Attachments";
+        private const string SEARCH_RESULT_FILTER_NO_ATTACHMENTS = "No Attachments";
 
         private static readonly Dictionary<string, EmailSearchFilter> _searchResultFilterMap = new Dictionary<string, EmailSearchFilter>()
         {
-            { SEARCH_RESULT_FITLER_NONE, EmailSearchFilter.None },
-            { SEARCH_RESULT_FITLER_HAS_ATTACHMENTS, EmailSearchFilter.HasAttachments },
-            { SEARCH_RESULT_FITLER_NO_ATTACHMENTS, EmailSearchFilter.NoAttachments }
+            { SEARCH_RESULT_FILTER_NONE, EmailSearchFilter.None },
+            { SEARCH_RESULT_FILTER_HAS_ATTACHMENTS, EmailSearchFilter.HasAttachments },
+            { SEARCH_RESULT_FILTER_NO_ATTACHMENTS, EmailSearchFilter.NoAttachments }
         };
 
         #region Public Methods/Implmentation of IImportDocuments
@@ -118,7 +118,7 @@ namespace ImapConnector.Client.Actions
                 "Email search filter",
                 "Optionally restrict email search results using this filter",
                 ConnectorEditModes.SelectOnly,
-                SEARCH_RESULT_FITLER_NONE,
+                SEARCH_RESULT_FILTER_NONE,
                 _searchResultFilterMap.Keys);
             import_documents_settings.AddTextSetting(
                 EMAIL_DOCUMENT_BASE_NAME_ID,
