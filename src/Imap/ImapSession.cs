@@ -81,7 +81,7 @@ namespace ImapConnector.Imap
                     }
                     else
                     {
-                        System.Threading.Thread.Sleep(1000 * connect_attempt);
+                        Thread.Sleep(1000 * connect_attempt);
                         _logger.LogDebugMessage(LogLevel.Trace, String.Format("Retrying connect to IMAP Server (attempt number {0})", connect_attempt));
                     }
                     connected = _imapConnection.Connect(connection_options.Server);

@@ -60,7 +60,7 @@ namespace ImapConnector.Imap
 		{
 			try
 			{
-				var items = (EmailItem[])null;
+				EmailItem[] items = null;
 				try
 				{
 					using (var frm = new SelectEmails_Form())
@@ -109,8 +109,7 @@ namespace ImapConnector.Imap
 		{
 			try
 			{
-				var search_criteria_filter = download_options.SearchResultFilter;
-				switch (search_criteria_filter)
+				switch (download_options.SearchResultFilter)
 				{
 					case EmailSearchFilter.None:
 						return true;
@@ -189,7 +188,7 @@ namespace ImapConnector.Imap
 					if (string.IsNullOrEmpty(basename))
 					{
 						context.LogDebugMessage(LogLevel.Error, "Email has no basename after removing invalid characters, using generated name instead");
-						basename = string.Format("Email_{0}", DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+						basename = string.Format("Email_{0}", DateTime.Now.ToString(EmailPlaceholderReplacer.DATETIME_FORMAT));
 					}
 
 					var target_file_path = Path.Combine(output_folder_path, basename + ".eml");
